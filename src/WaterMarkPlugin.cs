@@ -5,9 +5,7 @@ using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Media;
 using Nop.Core.Infrastructure;
-using Nop.Services.Common;
 using Nop.Services.Configuration;
-using Nop.Services.Helpers;
 using Nop.Services.Plugins;
 
 namespace MelveVo.Plugin.Misc.WaterMark
@@ -52,7 +50,7 @@ namespace MelveVo.Plugin.Misc.WaterMark
 
         public override async Task UninstallAsync()
         {
-            await InstallLocaleResources.UnInstallAsync("<locale resources prefix>");
+            await InstallLocaleResources.UnInstallAsync(string.Empty);
             await _settingService.DeleteSettingAsync<WaterMarkSettings>();
 
             //clear all cached thumb

@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
 using Nop.Core.Caching;
-using Nop.Core.Domain.Logging;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
@@ -17,7 +16,6 @@ using Nop.Services.Media;
 using Nop.Services.Messages;
 using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
-using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
 
@@ -152,7 +150,7 @@ namespace MelveVo.Plugin.Misc.WaterMark.Controllers
 
             foreach (WatermarkPositionAdjustment enumValuePosition in Enum.GetValues(typeof(WatermarkPositionAdjustment)))
             {
-                if(enumValuePosition == WatermarkPositionAdjustment.None || enumValuePosition == WatermarkPositionAdjustment.Absolute) continue;
+                if(enumValuePosition == WatermarkPositionAdjustment.Avto || enumValuePosition == WatermarkPositionAdjustment.Absolute) continue;
 
                 model.WaterMarkPictureAlignValues.Add(new SelectListItem { Text = await _localizationService.GetLocalizedEnumAsync(enumValuePosition), Value = enumValuePosition.ToString(), Selected = enumValuePosition == settings.WaterMarkPictureAlign });
             }

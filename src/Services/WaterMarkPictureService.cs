@@ -11,7 +11,6 @@ using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
-using Nop.Services.Helpers;
 using Nop.Services.Logging;
 using Nop.Services.Media;
 using Nop.Services.Seo;
@@ -178,7 +177,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
         if (_mediaSettings.MultipleThumbDirectories)
         {
             //get the first two digits of the file name and create also folder structure
-            var fileNameWithQualifier = _fileProvider.GetFileNameWithoutExtension(thumbFileName);
+            var fileNameWithQualifier = _fileProvider.GetFileNameWithoutExtension(pictureFileName);
 
             if (fileNameWithQualifier is { Length: > NopMediaDefaults.MultipleThumbDirectoriesLength })
             {
@@ -212,7 +211,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
         if (_mediaSettings.MultipleThumbDirectories)
         {
             //get the first two digits of the file name and create also folder structure
-            var fileNameWithQualifier = _fileProvider.GetFileNameWithoutExtension(thumbFileName);
+            var fileNameWithQualifier = thumbFileName.Split('_')[1]; // the picture id, as in GetThumbLocalPath
 
             if (fileNameWithQualifier is { Length: > NopMediaDefaults.MultipleThumbDirectoriesLength })
             {
@@ -559,7 +558,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
         }
 
         var isExcludedPage = _isExcludedPage ??= _webHelper.GetThisPageUrl(false)
-            .StartsWith(_webHelper.GetStoreLocation(), StringComparison.InvariantCultureIgnoreCase);
+            .StartsWith($"{_webHelper.GetStoreLocation()}Admin/", StringComparison.InvariantCultureIgnoreCase);
 
         if (isExcludedPage)
         {
@@ -766,7 +765,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
                     try
                     {
                         var license = await _vsn.GetLicenseStatusAsync();
-                        isWatermarkEnabled = license is LicenseStatus.Valid or LicenseStatus.Active or LicenseStatus.Development;
+                        isWatermarkEnabled = license is LicenseStatus.Registered or LicenseStatus.Development;
                     }
                     catch (Exception exception)
                     {
