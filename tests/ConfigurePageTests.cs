@@ -79,9 +79,7 @@ public class ConfigurePageTests
     [Fact]
     public async Task Changing_a_drawing_setting_deletes_the_watermark_thumbs()
     {
-        await using var host = new StoreHost();
-        await host.PutOnProductAsync();
-        await host.SaveAsync(("Enable", "true"));
+        await using var host = await StoreHost.StartWithProductPictureAsync();
         await host.PictureUrlAsync();
         Assert.True(Directory.Exists(host.WatermarkThumbsPath));
 
@@ -93,9 +91,7 @@ public class ConfigurePageTests
     [Fact]
     public async Task Delete_files_removes_the_watermark_thumbs()
     {
-        await using var host = new StoreHost();
-        await host.PutOnProductAsync();
-        await host.SaveAsync(("Enable", "true"));
+        await using var host = await StoreHost.StartWithProductPictureAsync();
         await host.PictureUrlAsync();
 
         var response = await host.Client.GetAsync("/Admin/WaterMarkSettings/DeleteWatermarkFiles");

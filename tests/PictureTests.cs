@@ -13,18 +13,10 @@ public class PictureTests
     private const string PlainUrl = "http://localhost/images/thumbs/0000001_hat_300.png";
     private const string WatermarkUrl = "http://localhost/images/thumbs/wm/1_0000001_hat_300.png";
 
-    private static async Task<StoreHost> StartWithProductPictureAsync(string product = "", params (string Name, string Value)[] fields)
-    {
-        var host = new StoreHost();
-        await host.PutOnProductAsync(product);
-        await host.SaveAsync([("Enable", "true"), .. fields]);
-        return host;
-    }
-
     [Fact]
     public async Task A_product_picture_gets_a_watermark_thumb_at_the_target_size_undrawn_while_unlicensed()
     {
-        await using var host = await StartWithProductPictureAsync();
+        await using var host = await StoreHost.StartWithProductPictureAsync();
 
         Assert.Equal(WatermarkUrl, await host.PictureUrlAsync());
 
@@ -39,7 +31,7 @@ public class PictureTests
     [InlineData("?categoryId=3", "DisableWaterMarkForCategoryIds", "3")]
     public async Task Excluded_sizes_manufacturers_and_categories_get_the_plain_url(string product, string setting, string value)
     {
-        await using var host = await StartWithProductPictureAsync(product, (setting, value));
+        await using var host = await StoreHost.StartWithProductPictureAsync(product, (setting, value));
 
         Assert.Equal(PlainUrl, await host.PictureUrlAsync());
     }
@@ -47,7 +39,7 @@ public class PictureTests
     [Fact]
     public async Task A_manufacturer_that_is_not_excluded_keeps_the_watermark()
     {
-        await using var host = await StartWithProductPictureAsync("?manufacturerId=5", ("DisableWaterMarkForManufacturerIds", "4"));
+        await using var host = await StoreHost.StartWithProductPictureAsync("?manufacturerId=5", ("DisableWaterMarkForManufacturerIds", "4"));
 
         Assert.Equal(WatermarkUrl, await host.PictureUrlAsync());
     }
@@ -55,7 +47,7 @@ public class PictureTests
     [Fact]
     public async Task Admin_pages_get_the_plain_url()
     {
-        await using var host = await StartWithProductPictureAsync();
+        await using var host = await StoreHost.StartWithProductPictureAsync();
         using var scope = host.Services.CreateScope();
         var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
         context.Request.Scheme = "http";
@@ -72,7 +64,7 @@ public class PictureTests
     [Fact]
     public async Task With_a_CDN_the_watermark_url_has_its_base()
     {
-        await using var host = await StartWithProductPictureAsync("", ("EnableCDN", "true"), ("CDNPictureUrl", "https://cdn.example.com/"));
+        await using var host = await StoreHost.StartWithProductPictureAsync("", ("EnableCDN", "true"), ("CDNPictureUrl", "https://cdn.example.com/"));
 
         Assert.Equal("https://cdn.example.com/images/thumbs/wm/1_0000001_hat_300.png", await host.PictureUrlAsync());
     }
@@ -80,7 +72,7 @@ public class PictureTests
     [Fact]
     public async Task A_new_picture_is_saved_and_its_old_watermark_thumbs_dropped()
     {
-        await using var host = await StartWithProductPictureAsync();
+        await using var host = await StoreHost.StartWithProductPictureAsync();
         await host.PictureUrlAsync(300);
         var picture = host.Resolve<IRepository<Picture>>().Table.Single();
         picture.IsNew = true;

@@ -27,9 +27,7 @@ public class PluginTests
     [Fact]
     public async Task Uninstall_removes_the_resources_settings_watermark_thumbs_and_cache()
     {
-        await using var host = new StoreHost();
-        await host.PutOnProductAsync();
-        await host.SaveAsync(("Enable", "true"));
+        await using var host = await StoreHost.StartWithProductPictureAsync();
         await host.PictureUrlAsync();
         var localization = host.Resolve<ILocalizationService>();
         await localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Admin.Configuration.Updated"] = "Updated" });

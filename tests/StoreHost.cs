@@ -63,6 +63,15 @@ public sealed class StoreHost : WebApplicationFactory<Program>
             });
     }
 
+    /// <summary>Starts a host with the picture on product 1 and the watermark enabled, with the given fields saved too</summary>
+    public static async Task<StoreHost> StartWithProductPictureAsync(string product = "", params (string Name, string Value)[] fields)
+    {
+        var host = new StoreHost();
+        await host.PutOnProductAsync(product);
+        await host.SaveAsync([("Enable", "true"), .. fields]);
+        return host;
+    }
+
     public T Resolve<T>() => Services.GetRequiredService<T>();
 
     public Task<WaterMarkSettings> SettingsAsync(int storeId = 0) => Resolve<ISettingService>().LoadSettingAsync<WaterMarkSettings>(storeId);
