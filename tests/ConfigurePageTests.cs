@@ -103,10 +103,8 @@ public class ConfigurePageTests
     [Fact]
     public async Task With_debug_on_Delete_files_writes_the_log_that_GetLogFile_downloads()
     {
-        await using var host = new StoreHost();
+        await using var host = await StoreHost.StartWithProductPictureAsync("", ("showDebugInfo", "true"));
         Assert.Equal(ConfigureUrl, (await host.Client.GetAsync("/Admin/WaterMarkSettings/GetLogFile")).Headers.Location?.OriginalString);
-        await host.PutOnProductAsync();
-        await host.SaveAsync(("Enable", "true"), ("showDebugInfo", "true"));
         await host.PictureUrlAsync();
         await host.Client.GetAsync("/Admin/WaterMarkSettings/DeleteWatermarkFiles");
 
