@@ -76,14 +76,20 @@ public class ConfigurePageTests
         Assert.Equal("Copyright NicoKowii", (await host.SettingsAsync(1)).WaterMarkText);
     }
 
-    [Fact]
-    public async Task Changing_a_drawing_setting_deletes_the_watermark_thumbs()
+    [Theory]
+    [InlineData("Width", "50")]
+    [InlineData("WaterMarkText", "My Shop")]
+    public async Task Changing_a_drawing_setting_deletes_the_watermark_thumbs(string setting, string value)
     {
-        await using var host = await StoreHost.StartWithProductPictureAsync();
+        // every field filled in, as an empty one is read back as "" and posted as null, which counts as a change
+        (string, string)[] filled = [("Enable", "true"), ("SerialNumber", "ABC-123"), ("DisableWaterMarkForImageWithSize", "100"),
+            ("DisableWaterMarkForManufacturerIds", "7"), ("DisableWaterMarkForCategoryIds", "9"), ("CDNPictureUrl", "https://cdn.example.com/")];
+        await using var host = await StoreHost.StartWithProductPictureAsync("", filled);
         await host.PictureUrlAsync();
+        await host.SaveAsync(filled);
         Assert.True(Directory.Exists(host.WatermarkThumbsPath));
 
-        await host.SaveAsync(("Enable", "true"), ("Width", "50"));
+        await host.SaveAsync([.. filled, (setting, value)]);
 
         Assert.False(Directory.Exists(host.WatermarkThumbsPath));
     }

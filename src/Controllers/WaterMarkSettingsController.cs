@@ -226,11 +226,13 @@ namespace MelveVo.Plugin.Misc.WaterMark.Controllers
 
             settings.showDebugInfo = model.showDebugInfo;
 
+            var previousWaterMarkText = settings.WaterMarkText;
             settings.WaterMarkText = string.IsNullOrEmpty(model.WaterMarkText) ? "" : model.WaterMarkText.Trim();
 
             settings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
             bool updatePictureService = false;
             if (settings.Enable != model.Enable
+                || settings.WaterMarkText != previousWaterMarkText
                 || settings.Transparency != model.Transparency
                 || settings.Width != model.Width
                 || settings.DisableWaterMarkForImageWithSize != model.DisableWaterMarkForImageWithSize
