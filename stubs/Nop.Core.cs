@@ -242,7 +242,6 @@ namespace Nop.Core.Infrastructure
         string MapPath(string path);
         string Combine(params string[] paths);
         string[] GetDirectories(string path, string searchPattern = "", bool topDirectoryOnly = true);
-        string GetDirectoryName(string path);
         bool DirectoryExists(string path);
         void CreateDirectory(string path);
         string GetFileNameWithoutExtension(string filePath);
@@ -275,9 +274,6 @@ namespace Nop.Core.Infrastructure
                 ? Directory.GetDirectories(path, string.IsNullOrEmpty(searchPattern) ? "*" : searchPattern,
                     topDirectoryOnly ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories)
                 : [];
-
-        /// <summary>The name of the directory itself</summary>
-        public string GetDirectoryName(string path) => new DirectoryInfo(path).Name;
 
         public bool DirectoryExists(string path) => Directory.Exists(path);
 

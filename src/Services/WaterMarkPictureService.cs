@@ -140,7 +140,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
             foreach (var iDirectory in thumbDirectories)
             {
                 //parent folders needs to be a number to qualify
-                var isParsable = int.TryParse(_fileProvider.GetDirectoryName(iDirectory), out _);
+                var isParsable = int.TryParse(Path.GetFileName(iDirectory), out _);
 
                 if (!isParsable)
                     continue;
