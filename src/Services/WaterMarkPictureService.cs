@@ -350,7 +350,8 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
 
         foreach (var store in stores)
         {
-            var filesIEnumerable = _fileProvider.EnumerateFiles(watermarkThumbDir, $"{store.Id}_{picture.Id:0000000}_*", topDirectoryOnly: false);
+            var filesIEnumerable = _fileProvider.EnumerateFiles(watermarkThumbDir, $"{store.Id}_{picture.Id:0000000}_*", topDirectoryOnly: false)
+                .Concat(_fileProvider.EnumerateFiles(watermarkThumbDir, $"{store.Id}_{picture.Id:0000000}.*", topDirectoryOnly: false));
             foreach (string iFile in filesIEnumerable)
             {
                 try
@@ -406,11 +407,13 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
             using var skBitmapResized = image.Resize(new SKImageInfo((int)target_x, (int)target_y), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
             using var skImage = SKImage.FromBitmap(skBitmapResized);
 
-            return skImage.Encode(format, _mediaSettings.DefaultImageQuality > 0 ? _mediaSettings.DefaultImageQuality : 80).ToArray(); //Quality (0-100, where 0 is high compression and low quality and 100 is low compression and high quality)
+            using var encoded = skImage.Encode(format, _mediaSettings.DefaultImageQuality > 0 ? _mediaSettings.DefaultImageQuality : 80); //Quality (0-100, where 0 is high compression and low quality and 100 is low compression and high quality)
+            return encoded.ToArray();
         }
         else
         {
-            return image.Encode(format, _mediaSettings.DefaultImageQuality > 0 ? _mediaSettings.DefaultImageQuality : 80).ToArray(); //Quality (0-100, where 0 is high compression and low quality and 100 is low compression and high quality)
+            using var encoded = image.Encode(format, _mediaSettings.DefaultImageQuality > 0 ? _mediaSettings.DefaultImageQuality : 80); //Quality (0-100, where 0 is high compression and low quality and 100 is low compression and high quality)
+            return encoded.ToArray();
         }
     }
 
