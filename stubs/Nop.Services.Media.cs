@@ -195,7 +195,8 @@ namespace Nop.Services.Media
                     using var bitmap = SKBitmap.Decode(binary);
                     var scale = Math.Min(1f, (float)targetSize / Math.Max(bitmap.Width, bitmap.Height));
                     using var resized = bitmap.Resize(new SKImageInfo(Math.Max(1, (int)(bitmap.Width * scale)), Math.Max(1, (int)(bitmap.Height * scale))), SKSamplingOptions.Default);
-                    binary = resized.Encode(GetImageFormatByMimeType(picture.MimeType), _mediaSettings.DefaultImageQuality).ToArray();
+                    using var encoded = resized.Encode(GetImageFormatByMimeType(picture.MimeType), _mediaSettings.DefaultImageQuality);
+                    binary = encoded.ToArray();
                 }
 
                 await _thumbService.SaveThumbAsync(thumbFilePath, thumbFileName, picture.MimeType, binary);
