@@ -717,12 +717,12 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
         }
 
         //The full file path of an image as it would be on disk (watermarked and resized)
-        var thunbLocalPath = GetThumbLocalPath(thumbFileName, $"{picture.Id:0000000}.{lastPart}");
+        var thumbLocalPath = GetThumbLocalPath(thumbFileName, $"{picture.Id:0000000}.{lastPart}");
 
         #region CheckFile
 
         var generatedThumbExists = await GeneratedThumbExistsForImageWatermarkAsync(thumbFileName);
-        if (generatedThumbExists && _fileProvider.FileExists(thunbLocalPath))
+        if (generatedThumbExists && _fileProvider.FileExists(thumbLocalPath))
         {
             return (GetThumbUrl(thumbFileName, storeLocation), picture);
         }
@@ -730,7 +730,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
         //the named mutex helps to avoid creating the same files in different threads,
         //and does not decrease performance significantly, because the code is blocked only for the specific file.
 
-        if (await _thumbService.GeneratedThumbExistsAsync(thunbLocalPath, thumbFileName))
+        if (await _thumbService.GeneratedThumbExistsAsync(thumbLocalPath, thumbFileName))
         {
             var url = await _thumbService.GetThumbUrlAsync(thumbFileName, storeLocation);
             if (!string.IsNullOrEmpty(url))
@@ -826,7 +826,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
                         if (_isShowDebugInfo)
                         {
                             var sb = new StringBuilder();
-                            sb.AppendLine($"Generate image picture {picture.Id} size {targetSize} failed for thumb file {thunbLocalPath}");
+                            sb.AppendLine($"Generate image picture {picture.Id} size {targetSize} failed for thumb file {thumbLocalPath}");
                             var exToLog = ex;
                             while (exToLog != null)
                             {
@@ -851,7 +851,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
 
         if (!generateNewPictureFile && imageData != null)
         {
-            await _thumbService.SaveThumbAsync(thunbLocalPath, thumbFileName, picture.MimeType, imageData);
+            await _thumbService.SaveThumbAsync(thumbLocalPath, thumbFileName, picture.MimeType, imageData);
         }
 
         if (generateNewPictureFile)
@@ -863,7 +863,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
         #endregion BitMapLoad
 
         //return URL of the existing file
-        if (generatedThumbExists && _fileProvider.FileExists(thunbLocalPath))
+        if (generatedThumbExists && _fileProvider.FileExists(thumbLocalPath))
         {
             return (GetThumbUrl(thumbFileName, storeLocation), picture);
         }
