@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Misc.WaterMark.Services;
 
 public partial class WaterMarkPictureService
 {
-    private void DrawingCalender(SKBitmap image, int targetSize)
+    private void DrawWatermark(SKBitmap image, int targetSize)
     {
         if (!_isWatermarkEnabled)
             return;

@@ -399,7 +399,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
             }
         }
 
-        DrawingCalender(image, targetSize);
+        DrawWatermark(image, targetSize);
         if (targetSize > 0)
         {
             // resize
