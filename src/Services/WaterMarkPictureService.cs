@@ -224,7 +224,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
         return url;
     }
 
-    private async Task<bool> GeneratedThumbExistsForImageWatermarkAsync(string thumbFileName)
+    private async Task<bool> IsLocalThumbStorageAsync(string thumbFileName)
     {
         if (_isLocalThumbStorage != null) return _isLocalThumbStorage.Value;
 
@@ -721,8 +721,8 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
 
         #region CheckFile
 
-        var generatedThumbExists = await GeneratedThumbExistsForImageWatermarkAsync(thumbFileName);
-        if (generatedThumbExists && _fileProvider.FileExists(thumbLocalPath))
+        var isLocalThumbStorage = await IsLocalThumbStorageAsync(thumbFileName);
+        if (isLocalThumbStorage && _fileProvider.FileExists(thumbLocalPath))
         {
             return (GetThumbUrl(thumbFileName, storeLocation), picture);
         }
@@ -863,7 +863,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
         #endregion BitMapLoad
 
         //return URL of the existing file
-        if (generatedThumbExists && _fileProvider.FileExists(thumbLocalPath))
+        if (isLocalThumbStorage && _fileProvider.FileExists(thumbLocalPath))
         {
             return (GetThumbUrl(thumbFileName, storeLocation), picture);
         }
