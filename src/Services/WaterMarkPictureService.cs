@@ -242,11 +242,10 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
     private List<int> GetAllIds(string ids)
     {
         var result = new List<int>();
-        var idValue = 0;
 
         foreach (var item in ids.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
         {
-            if (int.TryParse(item, out idValue))
+            if (int.TryParse(item, out var idValue))
             {
                 result.Add(idValue);
             }
@@ -381,14 +380,14 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
             if (image.Height > image.Width)
             {
                 // portrait
-                target_x = image.Width * ((float)targetSize / (float)image.Height);
+                target_x = image.Width * ((float)targetSize / image.Height);
                 target_y = targetSize;
             }
             else
             {
                 // landscape or square
                 target_x = targetSize;
-                target_y = image.Height * ((float)targetSize / (float)image.Width);
+                target_y = image.Height * ((float)targetSize / image.Width);
             }
 
             //never resize more than the original image
@@ -607,7 +606,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
             return (await _productPictureRepository.Table
                 .Where(pp => pp.PictureId == pictureId)
                 .Select(pp => pp.ProductId)
-                .ToListAsync() as IEnumerable<int>)?.FirstOrDefault() ?? 0;
+                .ToListAsync()).FirstOrDefault();
         });
 
         if (productId == 0)
@@ -639,7 +638,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
                 return (await _productManufacturers.Table.Where(p => p.ProductId == productId &&
                             manufacturedIds.Contains(p.ManufacturerId))
                     .Select(p => p.ManufacturerId)
-                    .ToListAsync() as IEnumerable<int>)?.FirstOrDefault() != 0;
+                    .ToListAsync()).FirstOrDefault() != 0;
             });
 
             if (productDisableWaterMark_ManufacturerFilter)
@@ -659,7 +658,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
                 return (await _productCategories.Table.Where(p => p.ProductId == productId &&
                             categoryIds.Contains(p.CategoryId))
                     .Select(p => p.CategoryId)
-                    .ToListAsync() as IEnumerable<int>)?.FirstOrDefault() != 0;
+                    .ToListAsync()).FirstOrDefault() != 0;
             });
 
             if (productDisableWaterMark_CategoryFilter)
@@ -690,29 +689,28 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
         var lastPart = await GetFileExtensionFromMimeTypeAsync(picture.MimeType);
 
         var store = await _storeContext.GetCurrentStoreAsync();
-        var storeDispName = store.Id;
 
         string thumbFileName;
         if (targetSize == 0)
         {
             if (string.IsNullOrEmpty(seoFileName))
             {
-                thumbFileName = $"{storeDispName}_{picture.Id:0000000}.{lastPart}";
+                thumbFileName = $"{store.Id}_{picture.Id:0000000}.{lastPart}";
             }
             else
             {
-                thumbFileName = $"{storeDispName}_{picture.Id:0000000}_{seoFileName}.{lastPart}";
+                thumbFileName = $"{store.Id}_{picture.Id:0000000}_{seoFileName}.{lastPart}";
             }
         }
         else
         {
             if (string.IsNullOrEmpty(seoFileName))
             {
-                thumbFileName = $"{storeDispName}_{picture.Id:0000000}_{targetSize}.{lastPart}";
+                thumbFileName = $"{store.Id}_{picture.Id:0000000}_{targetSize}.{lastPart}";
             }
             else
             {
-                thumbFileName = $"{storeDispName}_{picture.Id:0000000}_{seoFileName}_{targetSize}.{lastPart}";
+                thumbFileName = $"{store.Id}_{picture.Id:0000000}_{seoFileName}_{targetSize}.{lastPart}";
             }
         }
 
@@ -856,8 +854,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
 
         if (generateNewPictureFile)
         {
-            var pic = await base.GetPictureUrlAsync(picture: picture, targetSize: targetSize, showDefaultPicture: showDefaultPicture, storeLocation: storeLocation, defaultPictureType: defaultPictureType);
-            return pic;
+            return await base.GetPictureUrlAsync(picture: picture, targetSize: targetSize, showDefaultPicture: showDefaultPicture, storeLocation: storeLocation, defaultPictureType: defaultPictureType);
         }
 
         #endregion BitMapLoad
@@ -868,10 +865,10 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
             return (GetThumbUrl(thumbFileName, storeLocation), picture);
         }
 
-        var url1 = await _thumbService.GetThumbUrlAsync(thumbFileName, storeLocation);
-        if (!string.IsNullOrEmpty(url1))
+        var thumbUrl = await _thumbService.GetThumbUrlAsync(thumbFileName, storeLocation);
+        if (!string.IsNullOrEmpty(thumbUrl))
         {
-            return (url1, picture);
+            return (thumbUrl, picture);
         }
 
         return (GetThumbUrl(thumbFileName, storeLocation), picture);
