@@ -220,7 +220,7 @@ public partial class WaterMarkPictureService : PictureService, IWaterMarkPicture
             }
         }
 
-        url = $"{url}wm/{thumbFileName}";
+        url = $"{url}{wm_prefix}/{thumbFileName}";
         return url;
     }
 
