@@ -74,7 +74,7 @@ namespace MelveVo.Plugin.Misc.WaterMark.Controllers
         }
         #endregion
 
-        #region Ultity.
+        #region Utilities.
         /// <summary>
         /// Logging to file
         /// </summary>
@@ -287,7 +287,7 @@ namespace MelveVo.Plugin.Misc.WaterMark.Controllers
                     updatePictureService = true;
                 }
 
-                settings.WaterMarkPictureAlign = (WatermarkPositionAdjustment)Enum.Parse(typeof(WatermarkPositionAdjustment), model.WaterMarkPictureAlign);
+                settings.WaterMarkPictureAlign = watermarkposition;
             }
 
             await _settingService.SaveSettingAsync(settings, x => x.showDebugInfo, 0, false);
@@ -358,14 +358,14 @@ namespace MelveVo.Plugin.Misc.WaterMark.Controllers
         #region Actions
         private async Task DeletePictureThumbsAsync()
         {
-            var picturesId = await _waterMarkPictureService.DeleteAllPictureThumbsAsync();
+            var undeletedFiles = await _waterMarkPictureService.DeleteAllPictureThumbsAsync();
             WaterMarkPictureService.ReInitializeWatermark();
-            foreach ( var pic in picturesId )
+            foreach ( var file in undeletedFiles )
             {
-                NotificationError($"Deleted directory {pic}");
+                NotificationError($"Deleted directory {file}");
             }
 
-            NotificationSuccess($"{ await _localizationService.GetResourceAsync("Plugins.MelveVo.WaterMark.FilesDeltedMessage")}");
+            NotificationSuccess(await _localizationService.GetResourceAsync("Plugins.MelveVo.WaterMark.FilesDeltedMessage"));
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
