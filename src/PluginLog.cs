@@ -5,8 +5,8 @@ namespace MelveVo.Plugin.Misc.WaterMark
     public static class PluginLog
     {
         public static string SystemName => "ZendatraWaterMark";
-        public static string SystemName2 => "ZendatraWaterMarkLog";
-        public static string SystemName2All => "ZendatraWaterMarkLogAll";
+        public static string LogName => "ZendatraWaterMarkLog";
+        public static string AllMessagesLogName => "ZendatraWaterMarkLogAll";
         public static string SystemName3 => "ZendatraWaterMarkData";
         public static string Folder => "ZendatraWaterMark";
         public static DateTime NopCommerceReleaseDate => new DateTime( 2026, 10, 27 );

@@ -15,7 +15,7 @@ namespace MelveVo.Plugin.Misc.WaterMark.Logger
 
         public ZENDATRALogger(bool allMessages)
         {
-            _fileName = $"{(allMessages ? PluginLog.SystemName2All : PluginLog.SystemName2)}.log";
+            _fileName = $"{(allMessages ? PluginLog.AllMessagesLogName : PluginLog.LogName)}.log";
             _filePath = EngineContext.Current.Resolve<INopFileProvider>().MapPath($"~/App_Data/{PluginLog.Folder}/{_fileName}");
         }
 
